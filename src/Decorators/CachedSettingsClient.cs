@@ -1,0 +1,120 @@
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+using Settings.Client.Abstractions;
+using Settings.Client.Abstractions.Models;
+using Settings.Client.Caching;
+using Settings.Client.Logging;
+
+namespace Settings.Client.Decorators;
+
+/// <summary>
+/// Caching decorator for settings client.
+/// </summary>
+public sealed class CachedSettingsClient : ISettingsClient
+{
+    private readonly ISettingsClient _innerClient;
+    private readonly ISettingsCache _cache;
+    private readonly ILogger<CachedSettingsClient> _logger;
+
+    /// <summary>
+    /// Initializes a new instance of the <see cref="CachedSettingsClient"/> class.
+    /// </summary>
+    /// <param name="innerClient">The inner settings client.</param>
+    /// <param name="cache">The settings cache.</param>
+    /// <param name="logger">The logger instance.</param>
+    public CachedSettingsClient(
+        ISettingsClient innerClient,
+        ISettingsCache cache,
+        ILogger<CachedSettingsClient> logger)
+    {
+        _innerClient = innerClient;
+        _cache = cache;
+        _logger = logger;
+    }
+
+    /// <inheritdoc />
+    public async Task<SettingValueResult<T>> GetFeatureSettingsAsync<T>(
+        string feature,
+        string? scopeKey = null,
+        string? scopeValue = null,
+        int? version = null,
+        JsonSerializerOptions? jsonOptions = null,
+        bool mergeHierarchy = true,
+        CancellationToken cancellationToken = default)
+        where T : class
+    {
+        var cacheKey = BuildCacheKey(feature, scopeKey, scopeValue, version);
+
+        // A hit returns without calling the inner client, so cached entries are served until they
+        // expire, even when the server holds newer values.
+        if (_cache.TryGet<SettingValue<T>>(cacheKey, out var cached))
+        {
+            return SettingValueResult<T>.Success(cached!);
+        }
+
+        var result = await _innerClient.GetFeatureSettingsAsync<T>(
+            feature, scopeKey, scopeValue, version, jsonOptions, mergeHierarchy, cancellationToken);
+
+        // Only successful, non-null results are stored, so failures and empty values are never
+        // cached and the next call tries the server again.
+        if (result is not null && result.IsSuccess && result.Value is not null)
+        {
+            // A failure to write the cache is logged and swallowed, so the caller still gets the
+            // fresh result.
+            try
+            {
+                _cache.Set(cacheKey, result.Value);
+            }
+            catch (Exception ex)
+            {
+                _logger.CachingFailed(ex, feature);
+            }
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Scope is appended only when both key and value are non-empty, and the version only when
+    /// given. For example, ("billing", "tenant", "acme", 3) gives "billing_tenant_acme_v3", and
+    /// ("billing", null, "acme", null) gives "billing".
+    /// </summary>
+    private static string BuildCacheKey(
+        string feature,
+        string? hierarchyKey,
+        string? hierarchyValue,
+        int? version)
+    {
+        var key = feature;
+        if (!string.IsNullOrEmpty(hierarchyKey) && !string.IsNullOrEmpty(hierarchyValue))
+        {
+            key += $"_{hierarchyKey}_{hierarchyValue}";
+        }
+        if (version.HasValue)
+        {
+            key += $"_v{version.Value}";
+        }
+        return key;
+    }
+
+    /// <inheritdoc />
+    public void Dispose()
+    {
+        (_innerClient as IDisposable)?.Dispose();
+    }
+
+    /// <inheritdoc />
+    public async ValueTask DisposeAsync()
+    {
+        // Async disposal is preferred. The synchronous Dispose is used only when the inner client
+        // lacks IAsyncDisposable.
+        if (_innerClient is IAsyncDisposable asyncDisposable)
+        {
+            await asyncDisposable.DisposeAsync();
+        }
+        else
+        {
+            (_innerClient as IDisposable)?.Dispose();
+        }
+    }
+}
