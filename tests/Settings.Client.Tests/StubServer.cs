@@ -1,0 +1,51 @@
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Settings.Server;
+
+namespace Settings.Client.Tests;
+
+/// <summary>
+/// The stand-in settings server on 127.0.0.1 and a free port, serving TestSettings.json.
+/// </summary>
+internal sealed class StubServer : IAsyncDisposable
+{
+    private readonly WebApplication _app;
+
+    private StubServer(WebApplication app)
+    {
+        _app = app;
+    }
+
+    public string Address => _app.Urls.Single();
+
+    public static async Task<StubServer> StartAsync()
+    {
+        var app = SettingsServer.Build([
+            "--urls", "http://127.0.0.1:0",
+            "--SettingsFile", Path.Combine(AppContext.BaseDirectory, "TestSettings.json"),
+            "--Logging:LogLevel:Default", "Warning"]);
+        await app.StartAsync();
+        return new StubServer(app);
+    }
+
+    /// <summary>
+    /// A container with the chain that AddSettingsClient builds.
+    /// </summary>
+    public ServiceProvider CreateProvider() =>
+        new ServiceCollection().AddLogging().AddSettingsClient(Configure(Address)).Services.BuildServiceProvider();
+
+    /// <summary>
+    /// The options, as a caller of the client sets them, for the server at an address.
+    /// </summary>
+    public static Action<Configuration.SettingsClientOptions> Configure(string address) => options =>
+    {
+        options.ServerAddress = address;
+        options.Environment = "dev";
+        options.JsonSerializerOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+    };
+
+    public Task StopAsync() => _app.StopAsync();
+
+    public ValueTask DisposeAsync() => _app.DisposeAsync();
+}
