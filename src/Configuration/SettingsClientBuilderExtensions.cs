@@ -1,5 +1,7 @@
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Options;
 using Polly;
 using Settings.Client.Abstractions;
 using Settings.Client.Caching;
@@ -65,7 +67,12 @@ public static class SettingsClientBuilderExtensions
         if (!builder.CachingConfigured)
         {
             builder.Services.AddMemoryCache();
-            builder.Services.AddSingleton<ISettingsCache, InMemorySettingsCache>();
+            // The cache takes its entry lifetime and its entry limit from the configured options;
+            // Set counts each entry as one unit of MaxCacheSize.
+            builder.Services.AddSingleton<ISettingsCache>(sp => new InMemorySettingsCache(
+                Options.Create(new MemoryCacheOptions { SizeLimit = options.MaxCacheSize }),
+                Options.Create(new MemorySettingsCacheOptions { DefaultExpiration = options.DefaultExpiration }),
+                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<InMemorySettingsCache>>()));
             builder.Services.AddSingleton(options);
 
             // Scrutor's Decorate wraps whatever ISettingsClient is registered at this point. The

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Settings.Client.Abstractions;
 using Settings.Server;
 
 namespace Settings.Client.Tests;
@@ -34,6 +35,19 @@ internal sealed class StubServer : IAsyncDisposable
     /// </summary>
     public ServiceProvider CreateProvider() =>
         new ServiceCollection().AddLogging().AddSettingsClient(Configure(Address)).Services.BuildServiceProvider();
+
+    /// <summary>
+    /// Services registered as a caller who builds its own chain registers them, before the With*
+    /// calls on a new SettingsClientBuilder.
+    /// </summary>
+    public static ServiceCollection OwnChainServices(string address)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging().Configure(Configure(address));
+        services.AddSingleton<SettingsClient>();
+        services.AddSingleton<ISettingsClient>(sp => sp.GetRequiredService<SettingsClient>());
+        return services;
+    }
 
     /// <summary>
     /// The options, as a caller of the client sets them, for the server at an address.
