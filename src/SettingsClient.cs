@@ -2,6 +2,7 @@ using System.Text.Json;
 using ProtoBuf.Grpc.Client;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using Grpc.Core;
 using Grpc.Net.Client;
 using Settings.Server.Grpc.Client.Contracts.Models;
 using Settings.Server.Grpc.Client.Contracts.Services;
@@ -76,8 +77,9 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 		CancellationToken cancellationToken = default)
 		where T : class
 	{
-		// Every failure in this method becomes a Failure result instead of an exception, including
-		// transport errors and JSON errors. Callers check the result rather than catching.
+		// Failures such as JSON errors become a Failure result instead of an exception. A gRPC
+		// error (RpcException) reaches the caller, so that the resilience decorator can retry it,
+		// count it and fall back to a cached value.
 		try
 		{
 			// A missing scope key or value each falls back to "global" on its own. So passing only
@@ -92,9 +94,9 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 				Scope = new ScopeDto { Key = scopeKey ?? "global", Value = scopeValue ?? "global" }
 			};
 
-			// Only this call goes to the network. The cancellation token is not forwarded to it,
-			// so cancelling does not interrupt this request.
-			var response = await _valuesService.GetValueAsync(request);
+			// Only this call goes to the network. The cancellation token is forwarded to it, so
+			// cancelling, or the resilience pipeline's timeout, interrupts this request.
+			var response = await _valuesService.GetValueAsync(request, cancellationToken);
 
 			// A null or empty payload is treated as "no settings" and logged before returning.
 			// This keeps the deserializer from running on empty input, which would throw and be
@@ -127,7 +129,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 			// the server holds version 7 still yields version 1 here.
 			return SettingValueResult<T>.Success(settingValue);
 		}
-		catch (Exception ex)
+		catch (Exception ex) when (ex is not RpcException)
 		{
 			// Logs with the feature name and exception before turning it into a message-only
 			// failure, so the stack trace exists only in the log.
@@ -173,7 +175,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 
 		// Unlike the single-feature method, there is no try/catch here. Transport and
 		// deserialization exceptions reach the caller.
-		var response = await _valuesService.GetBatchValuesAsync(request);
+		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
 		// Results are matched by feature name, so this overload does not depend on response order.
 		// If the name appears more than once, the first match wins. If it is missing, null data is
@@ -224,7 +226,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 			}
 		};
 
-		var response = await _valuesService.GetBatchValuesAsync(request);
+		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
 		// The lookup is by feature name, so results may arrive in any order. Duplicate names map
 		// every slot with that name to the first result.
@@ -279,7 +281,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 			}
 		};
 
-		var response = await _valuesService.GetBatchValuesAsync(request);
+		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
 		// Each slot gets the first result whose name matches. A missing feature yields null data
 		// for that slot rather than an exception.
@@ -331,7 +333,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 
 		// No try/catch. Exceptions from the call or from indexing into the results reach the
 		// caller.
-		var response = await _valuesService.GetBatchValuesAsync(request);
+		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
 		// Results are read by position from here on. This requires the server to return at least
 		// five results, in request order. With fewer results, indexing throws. With a different
@@ -383,7 +385,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 		};
 
 		// No exception handling, as in the other overloads of five features or more.
-		var response = await _valuesService.GetBatchValuesAsync(request);
+		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
 		// Indexes 0 through 5 assume the response mirrors the six requests one-to-one and in
 		// order.
@@ -435,7 +437,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 			}
 		};
 
-		var response = await _valuesService.GetBatchValuesAsync(request);
+		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
 		// Positional read. A response shorter than seven results throws here instead of producing
 		// a default projection.
@@ -491,7 +493,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 			}
 		};
 
-		var response = await _valuesService.GetBatchValuesAsync(request);
+		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
 		// Positional read of eight results. A shorter response throws here, and a reordered
 		// response assigns another feature's data to a slot.
@@ -551,7 +553,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 			}
 		};
 
-		var response = await _valuesService.GetBatchValuesAsync(request);
+		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
 		// Positional read of nine results. The same count and order requirement applies as in the
 		// smaller positional overloads.
@@ -616,7 +618,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 			}
 		};
 
-		var response = await _valuesService.GetBatchValuesAsync(request);
+		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
 		// Positional read of ten results. Index 9 must exist, so the response needs at least ten
 		// entries.
@@ -647,8 +649,8 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 		CancellationToken cancellationToken = default)
 	{
 		// Passes the request to the server unchanged. There is no environment fill-in, scope
-		// default or error handling, so the caller owns all of these. The token is not forwarded.
-		return await _valuesService.GetBatchValuesAsync(request);
+		// default or error handling, so the caller owns all of these.
+		return await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 	}
 
 	/// <summary>

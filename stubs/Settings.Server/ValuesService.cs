@@ -2,6 +2,7 @@
 // entries of its settings file.
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using ProtoBuf.Grpc;
 using Settings.Server.Grpc.Client.Contracts.Models;
 using Settings.Server.Grpc.Client.Contracts.Services;
 
@@ -24,14 +25,14 @@ public sealed class ValuesService : IValuesService
     }
 
     /// <inheritdoc />
-    public Task<GetValueResponse> GetValueAsync(GetValueRequest request)
+    public Task<GetValueResponse> GetValueAsync(GetValueRequest request, CallContext context = default)
     {
         var found = Find(request.Environment, request.FeatureName, request.Version, request.Scope, request.MergeHierarchy);
         return Task.FromResult(new GetValueResponse { Data = found?.ToJsonString() ?? "" });
     }
 
     /// <inheritdoc />
-    public Task<GetBatchValuesResponse> GetBatchValuesAsync(GetBatchValuesRequest request)
+    public Task<GetBatchValuesResponse> GetBatchValuesAsync(GetBatchValuesRequest request, CallContext context = default)
     {
         var response = new GetBatchValuesResponse();
         foreach (var item in request.Requests)
