@@ -12,7 +12,7 @@ public sealed class CachingTests
     public async Task DefaultChain_AnswersASecondReadFromItsCache_AfterTheServerHasStopped()
     {
         await using var server = await StubServer.StartAsync();
-        await using var provider = server.CreateProvider();
+        await using var provider = StubServer.CreateProvider(server.Address);
         var client = provider.GetRequiredService<ISettingsClient>();
 
         var first = await client.GetFeatureSettingsAsync<ReadTests.Checkout>("checkout", "tenant", "acme");

@@ -35,7 +35,7 @@ public sealed class ReadTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _server = await StubServer.StartAsync();
-        _provider = _server.CreateProvider();
+        _provider = StubServer.CreateProvider(_server.Address);
     }
 
     public async Task DisposeAsync()

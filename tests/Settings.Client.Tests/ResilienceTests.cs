@@ -19,9 +19,7 @@ public sealed class ResilienceTests
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var services = new ServiceCollection().AddLogging();
-        services.AddSettingsClient(StubServer.Configure($"http://127.0.0.1:{port}"));
-        await using var provider = services.BuildServiceProvider();
+        await using var provider = StubServer.CreateProvider($"http://127.0.0.1:{port}");
 
         var result = await provider.GetRequiredService<ISettingsClient>()
             .GetFeatureSettingsAsync<ReadTests.Checkout>("checkout");

@@ -31,10 +31,10 @@ internal sealed class StubServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// A container with the chain that AddSettingsClient builds.
+    /// A container with the chain that AddSettingsClient builds, for the server at an address.
     /// </summary>
-    public ServiceProvider CreateProvider() =>
-        new ServiceCollection().AddLogging().AddSettingsClient(Configure(Address)).Services.BuildServiceProvider();
+    public static ServiceProvider CreateProvider(string address) =>
+        new ServiceCollection().AddLogging().AddSettingsClient(Configure(address)).Services.BuildServiceProvider();
 
     /// <summary>
     /// Services registered as a caller who builds its own chain registers them, before the With*
