@@ -4,6 +4,7 @@ using Settings.Client.Abstractions;
 using Settings.Client.Abstractions.Models;
 using Settings.Client.Caching;
 using Settings.Client.Logging;
+using Settings.Client.Telemetry;
 
 namespace Settings.Client.Decorators;
 
@@ -15,6 +16,7 @@ public sealed class CachedSettingsClient : ISettingsClient
     private readonly ISettingsClient _innerClient;
     private readonly ISettingsCache _cache;
     private readonly ILogger<CachedSettingsClient> _logger;
+    private readonly SettingsClientMetrics? _metrics;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="CachedSettingsClient"/> class.
@@ -22,14 +24,17 @@ public sealed class CachedSettingsClient : ISettingsClient
     /// <param name="innerClient">The inner settings client.</param>
     /// <param name="cache">The settings cache.</param>
     /// <param name="logger">The logger instance.</param>
+    /// <param name="metrics">The metrics that count hits and misses; null in a chain without telemetry.</param>
     public CachedSettingsClient(
         ISettingsClient innerClient,
         ISettingsCache cache,
-        ILogger<CachedSettingsClient> logger)
+        ILogger<CachedSettingsClient> logger,
+        SettingsClientMetrics? metrics = null)
     {
         _innerClient = innerClient;
         _cache = cache;
         _logger = logger;
+        _metrics = metrics;
     }
 
     /// <inheritdoc />
@@ -47,10 +52,16 @@ public sealed class CachedSettingsClient : ISettingsClient
 
         // A hit returns without calling the inner client, so cached entries are served until they
         // expire, even when the server holds newer values.
+        // Hits and misses are counted and tag the GetSettings activity that the telemetry
+        // decorator started, which is the current one here.
         if (_cache.TryGet<SettingValue<T>>(cacheKey, out var cached))
         {
+            _metrics?.RecordCacheHit(feature);
+            SettingsClientActivitySource.RecordCacheHit(SettingsClientActivitySource.Current);
             return SettingValueResult<T>.Success(cached!);
         }
+        _metrics?.RecordCacheMiss(feature);
+        SettingsClientActivitySource.RecordCacheMiss(SettingsClientActivitySource.Current);
 
         var result = await _innerClient.GetFeatureSettingsAsync<T>(
             feature, scopeKey, scopeValue, version, jsonOptions, mergeHierarchy, cancellationToken);

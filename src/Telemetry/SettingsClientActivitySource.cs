@@ -15,6 +15,12 @@ internal static class SettingsClientActivitySource
     private static readonly ActivitySource Source = new(SourceName, "1.0.0");
 
     /// <summary>
+    /// The current activity when this source started it, so that a caller's own activity is never
+    /// tagged.
+    /// </summary>
+    public static Activity? Current => Activity.Current?.Source == Source ? Activity.Current : null;
+
+    /// <summary>
     /// Starts an activity for a settings request.
     /// </summary>
     public static Activity? StartGetSettingsActivity(string feature, string? scopeKey, string? scopeValue, int? version)

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Diagnostics.Metrics;
 using Microsoft.Extensions.DependencyInjection;
 using Settings.Client.Abstractions;
@@ -134,23 +135,40 @@ public sealed class ReadTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task GetFeatureSettingsAsync_CountsTheRequestOnTheSettingsClientMeter()
+    public async Task GetFeatureSettingsAsync_CountsRequestsAndACacheMissThenAHit_OnTheMeterAndTheTrace()
     {
-        var features = new List<string?>();
+        var measured = new List<string>();
         using var listener = new MeterListener();
         listener.InstrumentPublished = (instrument, l) =>
         {
-            if (instrument.Meter.Name == "Settings.Client" && instrument.Name == "settings.client.requests")
+            if (instrument.Meter.Name == "Settings.Client")
                 l.EnableMeasurementEvents(instrument);
         };
-        listener.SetMeasurementEventCallback<long>((_, _, tags, _) =>
+        listener.SetMeasurementEventCallback<long>((instrument, _, tags, _) =>
         {
-            lock (features) features.Add(tags.ToArray().Single(t => t.Key == "feature").Value as string);
+            if (tags.ToArray().Any(t => t.Key == "feature" && "f7".Equals(t.Value)))
+                lock (measured) measured.Add(instrument.Name);
         });
         listener.Start();
+        var cacheTags = new List<object?>();
+        using var activities = new ActivityListener
+        {
+            ShouldListenTo = source => source.Name == "BRINENOR.Settings.Client",
+            Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
+            ActivityStopped = activity =>
+            {
+                if ("f7".Equals(activity.GetTagItem("settings.feature")))
+                    lock (cacheTags) cacheTags.Add(activity.GetTagItem("settings.cache"));
+            }
+        };
+        ActivitySource.AddActivityListener(activities);
 
         await Client.GetFeatureSettingsAsync<F7>("f7");
+        await Client.GetFeatureSettingsAsync<F7>("f7");
 
-        lock (features) Assert.Contains("f7", features);
+        lock (measured) Assert.Equal(
+            ["settings.client.requests", "settings.client.cache.misses", "settings.client.requests", "settings.client.cache.hits"],
+            measured);
+        lock (cacheTags) Assert.Equal(["miss", "hit"], cacheTags);
     }
 }
