@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Polly;
 using Settings.Client;
 using Settings.Client.Abstractions;
@@ -71,13 +72,24 @@ public static class ServiceCollectionExtensions
         }
 
         builder.Services.AddMemoryCache();
-        builder.Services.AddSingleton<ISettingsCache, InMemorySettingsCache>();
+        // The cache, and whether to cache at all, come from SettingsClientOptions, which are
+        // known only once resolved; with EnableCaching off the chain keeps the client unwrapped.
+        builder.Services.AddSingleton<ISettingsCache>(sp =>
+        {
+            var options = sp.GetRequiredService<IOptions<SettingsClientOptions>>().Value;
+            return SettingsClientBuilderExtensions.CreateCache(sp, options.CacheDuration, options.MaxCacheSize);
+        });
         // Decorate needs an ISettingsClient registration to already exist, so this must run after
         // the forwarding registration above.
-        builder.Services.Decorate<ISettingsClient, CachedSettingsClient>();
+        builder.Services.Decorate<ISettingsClient>((inner, sp) => CachingEnabled(sp)
+            ? ActivatorUtilities.CreateInstance<CachedSettingsClient>(sp, inner)
+            : inner);
         builder.CachingConfigured = true;
         return builder;
     }
+
+    private static bool CachingEnabled(IServiceProvider sp) =>
+        sp.GetRequiredService<IOptions<SettingsClientOptions>>().Value.EnableCaching;
 
     /// <summary>
     /// Applies the default resilience pipeline.
@@ -105,8 +117,10 @@ public static class ServiceCollectionExtensions
         builder.Services.Decorate<ISettingsClient>((inner, sp) =>
             new ResilienceSettingsClient(
                 inner,
-                sp.GetService<ISettingsCache>(),
+                // With caching off, no read, not even a fallback, is answered from the cache.
+                CachingEnabled(sp) ? sp.GetService<ISettingsCache>() : null,
                 sp.GetRequiredService<ResiliencePipeline>(),
+                resilienceOptions,
                 sp.GetRequiredService<ILogger<ResilienceSettingsClient>>()
             )
         );

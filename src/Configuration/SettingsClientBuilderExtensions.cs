@@ -69,10 +69,7 @@ public static class SettingsClientBuilderExtensions
             builder.Services.AddMemoryCache();
             // The cache takes its entry lifetime and its entry limit from the configured options;
             // Set counts each entry as one unit of MaxCacheSize.
-            builder.Services.AddSingleton<ISettingsCache>(sp => new InMemorySettingsCache(
-                Options.Create(new MemoryCacheOptions { SizeLimit = options.MaxCacheSize }),
-                Options.Create(new MemorySettingsCacheOptions { DefaultExpiration = options.DefaultExpiration }),
-                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<InMemorySettingsCache>>()));
+            builder.Services.AddSingleton<ISettingsCache>(sp => CreateCache(sp, options.DefaultExpiration, options.MaxCacheSize));
             builder.Services.AddSingleton(options);
 
             // Scrutor's Decorate wraps whatever ISettingsClient is registered at this point. The
@@ -85,6 +82,15 @@ public static class SettingsClientBuilderExtensions
 
         return builder;
     }
+
+    /// <summary>
+    /// An in-memory cache with its own MemoryCache, so that a shared IMemoryCache gets no size limit.
+    /// </summary>
+    internal static ISettingsCache CreateCache(IServiceProvider sp, TimeSpan defaultExpiration, int maxCacheSize) =>
+        new InMemorySettingsCache(
+            Options.Create(new MemoryCacheOptions { SizeLimit = maxCacheSize }),
+            Options.Create(new MemorySettingsCacheOptions { DefaultExpiration = defaultExpiration }),
+            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<InMemorySettingsCache>>());
 
     /// <summary>
     /// Configures caching with a custom cache implementation.
@@ -162,7 +168,7 @@ public static class SettingsClientBuilderExtensions
                 var cache = sp.GetService<ISettingsCache>();
                 var pipeline = sp.GetRequiredService<ResiliencePipeline>();
                 var logger = sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ResilienceSettingsClient>>();
-                return new ResilienceSettingsClient(inner, cache, pipeline, logger);
+                return new ResilienceSettingsClient(inner, cache, pipeline, options, logger);
             });
 
             builder.ResilienceConfigured = true;

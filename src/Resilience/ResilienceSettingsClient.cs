@@ -24,16 +24,20 @@ public sealed class ResilienceSettingsClient : ISettingsClient
     private readonly ISettingsClient _innerClient;
     private readonly ISettingsCache? _cache;
     private readonly ResiliencePipeline _pipeline;
+    private readonly TimeSpan _cacheDuration;
     private readonly ILogger<ResilienceSettingsClient> _logger;
 
     public ResilienceSettingsClient(
         ISettingsClient innerClient,
         ISettingsCache? cache,
         ResiliencePipeline pipeline,
+        ResilienceOptions options,
         ILogger<ResilienceSettingsClient> logger)
     {
         _innerClient = innerClient;
-        _cache = cache;
+        // The cache serves only the fallback, so with the fallback off it is neither written nor read.
+        _cache = options.FallbackToCacheEnabled ? cache : null;
+        _cacheDuration = options.CacheDuration;
         _pipeline = pipeline;
         _logger = logger;
     }
@@ -69,8 +73,7 @@ public sealed class ResilienceSettingsClient : ISettingsClient
                     // Cache successful result for fallback
                     if (result.IsSuccess && _cache != null && result.Value != null)
                     {
-                        // The cache lifetime is fixed at 5 minutes.
-                        _cache.Set(cacheKey, result.Value, TimeSpan.FromMinutes(5));
+                        _cache.Set(cacheKey, result.Value, _cacheDuration);
                     }
 
                     return result;

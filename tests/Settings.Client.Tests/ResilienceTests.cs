@@ -28,14 +28,23 @@ public sealed class ResilienceTests
         Assert.Equal("Server unavailable and no cached value for feature 'checkout'", result.ErrorMessage);
     }
 
-    [Fact]
-    public async Task OwnChain_AfterTheCacheEntryExpiresAndTheServerStops_FallsBackToTheLastValue()
+    [Theory]
+    [InlineData(true, 60_000, true)]
+    [InlineData(false, 60_000, false)]
+    [InlineData(true, 300, false)]
+    public async Task OwnChain_AfterTheCacheEntryExpiresAndTheServerStops_FallsBackToTheLastValue_OnlyWhenEnabledAndHeld(
+        bool fallbackEnabled, int fallbackCacheMilliseconds, bool fallsBack)
     {
         await using var server = await StubServer.StartAsync();
         var services = StubServer.OwnChainServices(server.Address);
         new SettingsClientBuilder(services)
             .WithCaching(options => options.DefaultExpiration = TimeSpan.FromMilliseconds(300))
-            .WithResilience(options => options.RetryDelay = TimeSpan.FromMilliseconds(10));
+            .WithResilience(options =>
+            {
+                options.RetryDelay = TimeSpan.FromMilliseconds(10);
+                options.FallbackToCacheEnabled = fallbackEnabled;
+                options.CacheDuration = TimeSpan.FromMilliseconds(fallbackCacheMilliseconds);
+            });
         await using var provider = services.BuildServiceProvider();
         var client = provider.GetRequiredService<ISettingsClient>();
 
@@ -44,8 +53,10 @@ public sealed class ResilienceTests
         await server.StopAsync();
         var fallback = await client.GetFeatureSettingsAsync<ReadTests.Checkout>("checkout", "tenant", "acme");
 
-        Assert.True(fallback.IsSuccess);
-        Assert.Same(first.Value, fallback.Value);
+        if (fallsBack)
+            Assert.Same(first.Value, fallback.Value);
+        else
+            Assert.Equal("Server unavailable and no cached value for feature 'checkout'", fallback.ErrorMessage);
     }
 
     [Fact]

@@ -20,21 +20,25 @@ internal sealed class StubServer : IAsyncDisposable
 
     public string Address => _app.Urls.Single();
 
-    public static async Task<StubServer> StartAsync()
+    /// <summary>
+    /// Starts the server, by default on a free port with TestSettings.json.
+    /// </summary>
+    public static async Task<StubServer> StartAsync(string address = "http://127.0.0.1:0", string? settingsFile = null)
     {
         var app = SettingsServer.Build([
-            "--urls", "http://127.0.0.1:0",
-            "--SettingsFile", Path.Combine(AppContext.BaseDirectory, "TestSettings.json"),
+            "--urls", address,
+            "--SettingsFile", settingsFile ?? Path.Combine(AppContext.BaseDirectory, "TestSettings.json"),
             "--Logging:LogLevel:Default", "Warning"]);
         await app.StartAsync();
         return new StubServer(app);
     }
 
     /// <summary>
-    /// A container with the chain that AddSettingsClient builds, for the server at an address.
+    /// A container with the chain that AddSettingsClient builds, for the server at an address and
+    /// with any further options.
     /// </summary>
-    public static ServiceProvider CreateProvider(string address) =>
-        new ServiceCollection().AddLogging().AddSettingsClient(Configure(address)).Services.BuildServiceProvider();
+    public static ServiceProvider CreateProvider(string address, Action<Configuration.SettingsClientOptions>? configure = null) =>
+        new ServiceCollection().AddLogging().AddSettingsClient(Configure(address) + configure).Services.BuildServiceProvider();
 
     /// <summary>
     /// Services registered as a caller who builds its own chain registers them, before the With*
