@@ -256,8 +256,7 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 		where TFeature3 : class
 		where TFeature4 : class
 	{
-		// Name-based matching, as in the two- and three-feature overloads. This is the largest
-		// overload that does not depend on result position.
+		// Name-based matching, as in the two- and three-feature overloads.
 		var (feature1Name, version1) = ProjectionHelper.GetFeatureMetadata<TFeature1>();
 		var (feature2Name, version2) = ProjectionHelper.GetFeatureMetadata<TFeature2>();
 		var (feature3Name, version3) = ProjectionHelper.GetFeatureMetadata<TFeature3>();
@@ -331,14 +330,13 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 			}
 		};
 
-		// No try/catch. Exceptions from the call or from indexing into the results reach the
-		// caller.
+		// No try/catch. Exceptions from the call reach the caller.
 		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
-		// Results are read by position from here on. This requires the server to return at least
-		// five results, in request order. With fewer results, indexing throws. With a different
-		// order, a projection is deserialized from another feature's data. The name passed along
-		// is the one the server returned, or empty if the entry is null.
+		// The results are lined up with the requests by feature name, as the smaller overloads
+		// match them, and then read by position. So each projection gets its own feature's data
+		// in any response order, and a feature the server did not return gives a default.
+		response.Results = InRequestOrder(request, response);
 		var projection1Result = ProjectionHelper.DeserializeProjection<TProjection1>(response.Results[0]?.Data, response.Results[0]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection2Result = ProjectionHelper.DeserializeProjection<TProjection2>(response.Results[1]?.Data, response.Results[1]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection3Result = ProjectionHelper.DeserializeProjection<TProjection3>(response.Results[2]?.Data, response.Results[2]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
@@ -387,8 +385,9 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 		// No exception handling, as in the other overloads of five features or more.
 		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
-		// Indexes 0 through 5 assume the response mirrors the six requests one-to-one and in
-		// order.
+		// Lined up by name, as in the five-feature overload, so indexes 0 through 5 follow the
+		// six requests.
+		response.Results = InRequestOrder(request, response);
 		var projection1Result = ProjectionHelper.DeserializeProjection<TProjection1>(response.Results[0]?.Data, response.Results[0]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection2Result = ProjectionHelper.DeserializeProjection<TProjection2>(response.Results[1]?.Data, response.Results[1]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection3Result = ProjectionHelper.DeserializeProjection<TProjection3>(response.Results[2]?.Data, response.Results[2]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
@@ -439,8 +438,9 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 
 		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
-		// Positional read. A response shorter than seven results throws here instead of producing
-		// a default projection.
+		// Lined up by name, as in the five-feature overload, so a response shorter than seven
+		// results gives a default projection for each missing feature.
+		response.Results = InRequestOrder(request, response);
 		var projection1Result = ProjectionHelper.DeserializeProjection<TProjection1>(response.Results[0]?.Data, response.Results[0]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection2Result = ProjectionHelper.DeserializeProjection<TProjection2>(response.Results[1]?.Data, response.Results[1]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection3Result = ProjectionHelper.DeserializeProjection<TProjection3>(response.Results[2]?.Data, response.Results[2]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
@@ -495,8 +495,9 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 
 		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
-		// Positional read of eight results. A shorter response throws here, and a reordered
+		// Lined up by name, as in the five-feature overload, so neither a shorter nor a reordered
 		// response assigns another feature's data to a slot.
+		response.Results = InRequestOrder(request, response);
 		var projection1Result = ProjectionHelper.DeserializeProjection<TProjection1>(response.Results[0]?.Data, response.Results[0]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection2Result = ProjectionHelper.DeserializeProjection<TProjection2>(response.Results[1]?.Data, response.Results[1]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection3Result = ProjectionHelper.DeserializeProjection<TProjection3>(response.Results[2]?.Data, response.Results[2]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
@@ -555,8 +556,8 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 
 		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
-		// Positional read of nine results. The same count and order requirement applies as in the
-		// smaller positional overloads.
+		// Lined up by name, as in the five-feature overload, then read by position.
+		response.Results = InRequestOrder(request, response);
 		var projection1Result = ProjectionHelper.DeserializeProjection<TProjection1>(response.Results[0]?.Data, response.Results[0]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection2Result = ProjectionHelper.DeserializeProjection<TProjection2>(response.Results[1]?.Data, response.Results[1]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection3Result = ProjectionHelper.DeserializeProjection<TProjection3>(response.Results[2]?.Data, response.Results[2]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
@@ -620,8 +621,9 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 
 		var response = await _valuesService.GetBatchValuesAsync(request, cancellationToken);
 
-		// Positional read of ten results. Index 9 must exist, so the response needs at least ten
-		// entries.
+		// Lined up by name, as in the five-feature overload, so index 9 exists even when the
+		// server returns fewer than ten results.
+		response.Results = InRequestOrder(request, response);
 		var projection1Result = ProjectionHelper.DeserializeProjection<TProjection1>(response.Results[0]?.Data, response.Results[0]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection2Result = ProjectionHelper.DeserializeProjection<TProjection2>(response.Results[1]?.Data, response.Results[1]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
 		var projection3Result = ProjectionHelper.DeserializeProjection<TProjection3>(response.Results[2]?.Data, response.Results[2]?.FeatureName ?? "", _options.JsonSerializerOptions, _logger);
@@ -635,6 +637,16 @@ public sealed class SettingsClient : ISettingsClient, IDisposable, IAsyncDisposa
 
 		return (projection1Result, projection2Result, projection3Result, projection4Result, projection5Result, projection6Result, projection7Result, projection8Result, projection9Result, projection10Result);
 	}
+
+	/// <summary>
+	/// The batch results in request order, each found by its feature name, the first match
+	/// winning; a feature the server did not return gets an entry without data.
+	/// </summary>
+	private static List<FeatureValueResultDto> InRequestOrder(GetBatchValuesRequest request, GetBatchValuesResponse response) =>
+		request.Requests
+			.Select(r => response.Results.FirstOrDefault(result => result.FeatureName == r.FeatureName)
+				?? new FeatureValueResultDto { FeatureName = r.FeatureName })
+			.ToList();
 
 	/// <summary>
 	/// Gets multiple features from server in a single batch request.

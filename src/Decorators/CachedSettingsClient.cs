@@ -48,7 +48,7 @@ public sealed class CachedSettingsClient : ISettingsClient
         CancellationToken cancellationToken = default)
         where T : class
     {
-        var cacheKey = BuildCacheKey(feature, scopeKey, scopeValue, version);
+        var cacheKey = BuildCacheKey(feature, scopeKey, scopeValue, version, mergeHierarchy);
 
         // A hit returns without calling the inner client, so cached entries are served until they
         // expire, even when the server holds newer values.
@@ -86,15 +86,17 @@ public sealed class CachedSettingsClient : ISettingsClient
     }
 
     /// <summary>
-    /// Scope is appended only when both key and value are non-empty, and the version only when
-    /// given. For example, ("billing", "tenant", "acme", 3) gives "billing_tenant_acme_v3", and
-    /// ("billing", null, "acme", null) gives "billing".
+    /// Scope is appended only when both key and value are non-empty, the version only when
+    /// given, and "_unmerged" when the hierarchy is not merged. For example,
+    /// ("billing", "tenant", "acme", 3, true) gives "billing_tenant_acme_v3", and
+    /// ("billing", null, "acme", null, false) gives "billing_unmerged".
     /// </summary>
     private static string BuildCacheKey(
         string feature,
         string? hierarchyKey,
         string? hierarchyValue,
-        int? version)
+        int? version,
+        bool mergeHierarchy)
     {
         var key = feature;
         if (!string.IsNullOrEmpty(hierarchyKey) && !string.IsNullOrEmpty(hierarchyValue))
@@ -104,6 +106,10 @@ public sealed class CachedSettingsClient : ISettingsClient
         if (version.HasValue)
         {
             key += $"_v{version.Value}";
+        }
+        if (!mergeHierarchy)
+        {
+            key += "_unmerged";
         }
         return key;
     }

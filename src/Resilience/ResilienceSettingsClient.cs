@@ -53,7 +53,7 @@ public sealed class ResilienceSettingsClient : ISettingsClient
         where T : class
     {
         // The key is computed once so the write on success and the fallback read use the same key.
-        var cacheKey = BuildCacheKey(feature, scopeKey, scopeValue, version);
+        var cacheKey = BuildCacheKey(feature, scopeKey, scopeValue, version, mergeHierarchy);
 
         try
         {
@@ -95,7 +95,8 @@ public sealed class ResilienceSettingsClient : ISettingsClient
             ResilienceLogMessages.ServerUnavailable(_logger, ex, feature);
             return await GetFromCacheOrFail<T>(cacheKey, feature);
         }
-        catch (Exception ex)
+        // The caller's own cancellation propagates; it is not an error to serve from the cache.
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             ResilienceLogMessages.ErrorWithFallback(_logger, ex, feature);
             return await GetFromCacheOrFail<T>(cacheKey, feature);
@@ -117,10 +118,11 @@ public sealed class ResilienceSettingsClient : ISettingsClient
             $"Server unavailable and no cached value for feature '{feature}'"));
     }
 
-    private static string BuildCacheKey(string feature, string? scopeKey, string? scopeValue, int? version)
+    private static string BuildCacheKey(string feature, string? scopeKey, string? scopeValue, int? version, bool mergeHierarchy)
     {
         // Example: feature "checkout" with no scope or version gives
-        // "checkout:global:global:latest".
-        return $"{feature}:{scopeKey ?? "global"}:{scopeValue ?? "global"}:{version?.ToString() ?? "latest"}";
+        // "checkout:global:global:latest", and ":unmerged" follows when the hierarchy is not merged.
+        return $"{feature}:{scopeKey ?? "global"}:{scopeValue ?? "global"}:{version?.ToString() ?? "latest"}"
+            + (mergeHierarchy ? "" : ":unmerged");
     }
 }

@@ -3,6 +3,7 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using ProtoBuf.Grpc.Server;
+using Settings.Server.Grpc.Client.Contracts.Services;
 
 namespace Settings.Server;
 
@@ -21,7 +22,13 @@ public static class SettingsServer
     /// Builds the server from command-line arguments: --urls sets the address, and the setting
     /// SettingsFile the settings file, by default settings.json beside the program.
     /// </summary>
-    public static WebApplication Build(string[] args)
+    public static WebApplication Build(string[] args) => Build<ValuesService>(args);
+
+    /// <summary>
+    /// Builds the server as <see cref="Build(string[])"/> does, answering through TService.
+    /// </summary>
+    public static WebApplication Build<TService>(string[] args)
+        where TService : class, IValuesService
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.WebHost.ConfigureKestrel(kestrel =>
@@ -33,7 +40,7 @@ public static class SettingsServer
         builder.Services.AddCodeFirstGrpc();
 
         var app = builder.Build();
-        app.MapGrpcService<ValuesService>();
+        app.MapGrpcService<TService>();
         return app;
     }
 }

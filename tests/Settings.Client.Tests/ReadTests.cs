@@ -54,10 +54,12 @@ public sealed class ReadTests : IAsyncLifetime
     {
         var merged = await Client.GetFeatureSettingsAsync<Checkout>("checkout", "tenant", "acme");
         var alone = await Client.GetFeatureSettingsAsync<Checkout>("checkout", "tenant", "acme", version: 2, mergeHierarchy: false);
+        var aloneLatest = await Client.GetFeatureSettingsAsync<Checkout>("checkout", "tenant", "acme", mergeHierarchy: false);
         var first = await Client.GetFeatureSettingsAsync<Checkout>("checkout", version: 1);
 
         Assert.Equal((20, "EUR"), (merged.Value!.Value.MaxItems, merged.Value.Value.Currency));
         Assert.Equal((20, null), (alone.Value!.Value.MaxItems, alone.Value.Value.Currency));
+        Assert.Equal((20, null), (aloneLatest.Value!.Value.MaxItems, aloneLatest.Value.Value.Currency));
         Assert.Equal((5, 1), (first.Value!.Value.MaxItems, first.Version));
     }
 
@@ -86,24 +88,29 @@ public sealed class ReadTests : IAsyncLifetime
         Assert.Equal([1, 2, 1, 2, 3, 1, 2, 3, 4], new[] { a2.N, b2.N, a3.N, b3.N, c3.N, a4.N, b4.N, c4.N, d4.N });
     }
 
-    [Fact]
-    public async Task GetFeaturesSettingsAsync_ReadsFiveToTenFeaturesByPosition()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task GetFeaturesSettingsAsync_MatchesFiveToTenFeaturesByName_InTheOrderAskedOrAnother(bool reversed)
     {
-        var r5 = await BatchClient.GetFeaturesSettingsAsync("global", "global",
+        await using var server = await StubServer.StartAsync(reverseBatches: reversed);
+        await using var provider = StubServer.CreateProvider(server.Address);
+        var client = provider.GetRequiredService<SettingsClient>();
+        var r5 = await client.GetFeaturesSettingsAsync("global", "global",
             (F1 x) => new { x.N }, (F2 x) => new { x.N }, (F3 x) => new { x.N }, (F4 x) => new { x.N }, (F5 x) => new { x.N });
-        var r6 = await BatchClient.GetFeaturesSettingsAsync("global", "global",
+        var r6 = await client.GetFeaturesSettingsAsync("global", "global",
             (F1 x) => new { x.N }, (F2 x) => new { x.N }, (F3 x) => new { x.N }, (F4 x) => new { x.N }, (F5 x) => new { x.N },
             (F6 x) => new { x.N });
-        var r7 = await BatchClient.GetFeaturesSettingsAsync("global", "global",
+        var r7 = await client.GetFeaturesSettingsAsync("global", "global",
             (F1 x) => new { x.N }, (F2 x) => new { x.N }, (F3 x) => new { x.N }, (F4 x) => new { x.N }, (F5 x) => new { x.N },
             (F6 x) => new { x.N }, (F7 x) => new { x.N });
-        var r8 = await BatchClient.GetFeaturesSettingsAsync("global", "global",
+        var r8 = await client.GetFeaturesSettingsAsync("global", "global",
             (F1 x) => new { x.N }, (F2 x) => new { x.N }, (F3 x) => new { x.N }, (F4 x) => new { x.N }, (F5 x) => new { x.N },
             (F6 x) => new { x.N }, (F7 x) => new { x.N }, (F8 x) => new { x.N });
-        var r9 = await BatchClient.GetFeaturesSettingsAsync("global", "global",
+        var r9 = await client.GetFeaturesSettingsAsync("global", "global",
             (F1 x) => new { x.N }, (F2 x) => new { x.N }, (F3 x) => new { x.N }, (F4 x) => new { x.N }, (F5 x) => new { x.N },
             (F6 x) => new { x.N }, (F7 x) => new { x.N }, (F8 x) => new { x.N }, (F9 x) => new { x.N });
-        var r10 = await BatchClient.GetFeaturesSettingsAsync("global", "global",
+        var r10 = await client.GetFeaturesSettingsAsync("global", "global",
             (F1 x) => new { x.N }, (F2 x) => new { x.N }, (F3 x) => new { x.N }, (F4 x) => new { x.N }, (F5 x) => new { x.N },
             (F6 x) => new { x.N }, (F7 x) => new { x.N }, (F8 x) => new { x.N }, (F9 x) => new { x.N }, (F10 x) => new { x.N });
 

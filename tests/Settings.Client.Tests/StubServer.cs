@@ -1,8 +1,11 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using ProtoBuf.Grpc;
 using Settings.Client.Abstractions;
 using Settings.Server;
+using Settings.Server.Grpc.Client.Contracts.Models;
+using Settings.Server.Grpc.Client.Contracts.Services;
 
 namespace Settings.Client.Tests;
 
@@ -21,16 +24,38 @@ internal sealed class StubServer : IAsyncDisposable
     public string Address => _app.Urls.Single();
 
     /// <summary>
-    /// Starts the server, by default on a free port with TestSettings.json.
+    /// Starts the server, by default on a free port with TestSettings.json; with reverseBatches,
+    /// it answers each batch in reverse order.
     /// </summary>
-    public static async Task<StubServer> StartAsync(string address = "http://127.0.0.1:0", string? settingsFile = null)
+    public static async Task<StubServer> StartAsync(
+        string address = "http://127.0.0.1:0", string? settingsFile = null, bool reverseBatches = false)
     {
-        var app = SettingsServer.Build([
+        string[] args = [
             "--urls", address,
             "--SettingsFile", settingsFile ?? Path.Combine(AppContext.BaseDirectory, "TestSettings.json"),
-            "--Logging:LogLevel:Default", "Warning"]);
+            "--Logging:LogLevel:Default", "Warning"];
+        var app = reverseBatches ? SettingsServer.Build<ReversingValuesService>(args) : SettingsServer.Build(args);
         await app.StartAsync();
         return new StubServer(app);
+    }
+
+    /// <summary>
+    /// The stand-in's answers with each batch's results in reverse order, as a server that keeps
+    /// no request order may send them.
+    /// </summary>
+    private sealed class ReversingValuesService(IReadOnlyList<SettingsEntry> entries) : IValuesService
+    {
+        private readonly ValuesService _inner = new(entries);
+
+        public Task<GetValueResponse> GetValueAsync(GetValueRequest request, CallContext context = default) =>
+            _inner.GetValueAsync(request, context);
+
+        public async Task<GetBatchValuesResponse> GetBatchValuesAsync(GetBatchValuesRequest request, CallContext context = default)
+        {
+            var response = await _inner.GetBatchValuesAsync(request, context);
+            response.Results.Reverse();
+            return response;
+        }
     }
 
     /// <summary>
