@@ -50,7 +50,6 @@ public static class SettingsClientBuilderExtensions
 {
     /// <summary>
     /// Configures caching for the settings client.
-    /// LINK: → Caching service (via decorator pattern)
     /// </summary>
     /// <param name="builder">The settings client builder.</param>
     /// <param name="configure">Optional configuration action.</param>
@@ -94,7 +93,6 @@ public static class SettingsClientBuilderExtensions
 
     /// <summary>
     /// Configures caching with a custom cache implementation.
-    /// LINK: → Custom cache service
     /// </summary>
     /// <typeparam name="TCache">The cache implementation type.</typeparam>
     /// <param name="builder">The settings client builder.</param>
